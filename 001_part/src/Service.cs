@@ -240,7 +240,7 @@ public class Service : System.Web.Services.WebService {
                 rcText = lastStatus;
                 return (int)status;
             }
-            log.send(Log.LogLevel.info, "Create job request from user \"{0}\". Proxy: \"{1}\" LDAPServer: \"{2}\" ReplicationType: \"{3}\" DN: \"{4}\"", user, proxy, ldapServer, replicationType, DN);
+            log.send(Log.LogLevel.INFO, "Create job request from user \"{0}\". Proxy: \"{1}\" LDAPServer: \"{2}\" ReplicationType: \"{3}\" DN: \"{4}\"", user, proxy, ldapServer, replicationType, DN);
 
             if ((status = CheckProxy(proxy)) != Status.Status_OK) {
                 rcText = lastStatus;
@@ -259,7 +259,7 @@ public class Service : System.Web.Services.WebService {
                 return (int)status;
             }
 
-            log.send(Log.LogLevel.info, "Created job {0} for user \"{1}\": ReplicationType: \"{2}\" DN: \"{3}\"", job.ID, job.authUserDN, job.replicationType, job.DN);
+            log.send(Log.LogLevel.INFO, "Created job {0} for user \"{1}\": ReplicationType: \"{2}\" DN: \"{3}\"", job.ID, job.authUserDN, job.replicationType, job.DN);
 
             jobID = job.ID;
             return (int)job.replicationResponse.status;
@@ -283,7 +283,7 @@ public class Service : System.Web.Services.WebService {
             replicationResponse.statusText = lastStatus;
             return (int)status;
         }
-        log.send(Log.LogLevel.info, "User \"{0}\" requested status of job {1}", user, jobID);
+        log.send(Log.LogLevel.INFO, "User \"{0}\" requested status of job {1}", user, jobID);
 
         ReplicationJob job;
         if ((status = ReadJobFromRegistry(jobID, user, password, out job)) != Status.Status_OK) {
@@ -299,10 +299,10 @@ public class Service : System.Web.Services.WebService {
         if ((job.replicationResponse.status & (int)Status.Status_CompletedSuccessfully) != 0 &&
                 (int)RkGlobal.GetValue("AutomaticallyDeleteStatus", 0) == 1)
         {
-            log.send(Log.LogLevel.info, "Automatically deleting job {0}", jobID);
+            log.send(Log.LogLevel.INFO, "Automatically deleting job {0}", jobID);
             Status delStatus;
             if ((delStatus = RemoveJobFromRegistry(job)) != Status.Status_OK) {
-                log.send(Log.LogLevel.error, "Could not delete job {0}: {1}", delStatus, lastStatus);
+                log.send(Log.LogLevel.ERROR, "Could not delete job {0}: {1}", delStatus, lastStatus);
             }
         }
 
@@ -319,7 +319,7 @@ public class Service : System.Web.Services.WebService {
             rcText = lastStatus;
             return (int)status;
         }
-        log.send(Log.LogLevel.info, "User \"{0}\" requested deletion of job {1}", user, jobID);
+        log.send(Log.LogLevel.INFO, "User \"{0}\" requested deletion of job {1}", user, jobID);
 
         ReplicationJob job;
         if ((status = ReadJobFromRegistry(jobID, user, password, out job)) != Status.Status_OK) {
@@ -347,7 +347,7 @@ public class Service : System.Web.Services.WebService {
             return (int)status;
         }
 
-        log.send(Log.LogLevel.info, "User \"{0}\" requested list of jobs", user);
+        log.send(Log.LogLevel.INFO, "User \"{0}\" requested list of jobs", user);
 
         statusText = lastStatus;
 
@@ -365,7 +365,7 @@ public class Service : System.Web.Services.WebService {
         bool hasProxy = proxyKey != null;
         if (hasProxy) proxyKey.Close();
         if (!hasProxy || proxy.Length == 0) {
-            log.send(Log.LogLevel.error, "Proxy \"{0}\" not defined in registry", proxy);
+            log.send(Log.LogLevel.ERROR, "Proxy \"{0}\" not defined in registry", proxy);
             lastStatus = "Couldn't read Proxy \"" + proxy + "\" from Registry.";
             return Status.Status_ErrorProxyNotConfigured;
         }
@@ -378,7 +378,7 @@ public class Service : System.Web.Services.WebService {
         bool hasLDAPServer = serverKey != null;
         if (hasLDAPServer) serverKey.Close();
         if (!hasLDAPServer || ldapServer.Length == 0) {
-            log.send(Log.LogLevel.error, "LDAP server \"{0}\" is not defined in registry.", ldapServer);
+            log.send(Log.LogLevel.ERROR, "LDAP server \"{0}\" is not defined in registry.", ldapServer);
             lastStatus = "Couldn't read LDAPServer \"" + ldapServer + "\" from Registry.";
             return Status.Status_ErrorLDAPServerNotConfigured;
         }
@@ -401,7 +401,7 @@ public class Service : System.Web.Services.WebService {
                 logFile.logLevel = (Log.LogLevel)logLevelNr;
                 log.logs.Add(logFile);
 
-                log.send(Log.LogLevel.info, "Logging initialised. logFilename: \"{0}\" logLevel: {1}", logFilename, logFile.logLevel);
+                log.send(Log.LogLevel.INFO, "Logging initialised. logFilename: \"{0}\" logLevel: {1}", logFilename, logFile.logLevel);
             }
 
             return Service.Status.Status_OK;
@@ -467,7 +467,7 @@ public class Service : System.Web.Services.WebService {
         try {
             RegistryKey RkJob = RkJobs.OpenSubKey(ID.ToString());
             if (RkJob == null) {
-                log.send(Log.LogLevel.info, "Job {0} not found", ID);
+                log.send(Log.LogLevel.INFO, "Job {0} not found", ID);
                 return Status.Status_ErrorJobNonExistent;
             }
 
@@ -479,11 +479,11 @@ public class Service : System.Web.Services.WebService {
             if (authUserDN != user || authUserPassword != password) {
                 job = null;
                 RkJob.Close();
-                log.send(Log.LogLevel.info, "User \"{0}\" auth for job \"{1}\": Failed. Wrong username or password.", user, ID);
+                log.send(Log.LogLevel.INFO, "User \"{0}\" auth for job \"{1}\": Failed. Wrong username or password.", user, ID);
                 lastStatus = "Wrong username or password for that job.";
                 return Status.Status_ErrorJobAuthenticate;
             }
-            log.send(Log.LogLevel.info, "User \"{0}\" auth for job \"{1}\": OK", user, ID);
+            log.send(Log.LogLevel.INFO, "User \"{0}\" auth for job \"{1}\": OK", user, ID);
 
             int replicationType = (int)RkJob.GetValue("replicationType", 0, RegistryValueOptions.DoNotExpandEnvironmentNames);
             string DN = (string)RkJob.GetValue("DN", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -494,10 +494,10 @@ public class Service : System.Web.Services.WebService {
             string statusText = (string)RkJob.GetValue("statusText", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
             int objectCount = (int)RkJob.GetValue("objectCount", 0, RegistryValueOptions.DoNotExpandEnvironmentNames);
             int objectProgress = (int)RkJob.GetValue("objectProgress", 0, RegistryValueOptions.DoNotExpandEnvironmentNames);
-            log.send(Log.LogLevel.info, "Job {0} status: \"{1}\"", ID, ((Status)status).ToString().Replace("Status.Status_",""));
+            log.send(Log.LogLevel.INFO, "Job {0} status: \"{1}\"", ID, ((Status)status).ToString().Replace("Status.Status_",""));
 
             if (status == (int)Status.Status_CompletedSuccessfully) {
-                log.send(Log.LogLevel.info, "Retrieving returnData of {0}", ID);
+                log.send(Log.LogLevel.INFO, "Retrieving returnData of {0}", ID);
                 Response = (string[])RkJob.GetValue("returnData", new String[0], RegistryValueOptions.DoNotExpandEnvironmentNames); // get up to date status report
             }
             RkJob.Close();
@@ -507,7 +507,7 @@ public class Service : System.Web.Services.WebService {
 
             return Service.Status.Status_OK;
         } catch (Exception ex) {
-            log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+            log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
             lastStatus = ex.Message;
             return Status.Status_Error;
         }
@@ -534,11 +534,11 @@ public class Service : System.Web.Services.WebService {
             }
 
             jobIDs = userJobs.ToArray();
-            log.send(Log.LogLevel.info, "Returning {0} jobs for user {1}", userJobs.Count, user);
+            log.send(Log.LogLevel.INFO, "Returning {0} jobs for user {1}", userJobs.Count, user);
             return Service.Status.Status_OK;
         }
         catch (Exception ex) {
-            log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+            log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
             lastStatus = ex.Message;
             return Service.Status.Status_Error;
         }
@@ -551,7 +551,7 @@ public class Service : System.Web.Services.WebService {
             return mux;
         }
         catch (Exception ex) {
-            log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+            log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
             return null;
         }
     }
@@ -565,7 +565,7 @@ public class Service : System.Web.Services.WebService {
                 mux.WaitOne();      // wait for other threads in our process
             }
             catch (AbandonedMutexException ex) {
-                log.send(Log.LogLevel.warn, "The Mutex was abandoned: {0}", ex.Message);
+                log.send(Log.LogLevel.WARNING, "The Mutex was abandoned: {0}", ex.Message);
             }
 
             try {
@@ -583,12 +583,12 @@ public class Service : System.Web.Services.WebService {
 
                 RkJob.Close();
 
-                log.send(Log.LogLevel.info, "Job {0} written to registry", job.ID);
+                log.send(Log.LogLevel.INFO, "Job {0} written to registry", job.ID);
                 return Service.Status.Status_OK;
             }
             catch (Exception ex)
             {
-                log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+                log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
                 lastStatus = ex.Message;
                 return Status.Status_Error;
             }
@@ -598,7 +598,7 @@ public class Service : System.Web.Services.WebService {
 
         }
         catch (Exception ex) {
-            log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+            log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
             lastStatus = ex.Message;
             return Status.Status_Error;
         }
@@ -613,23 +613,23 @@ public class Service : System.Web.Services.WebService {
                 mux.WaitOne();      // wait for other threads in our process
             }
             catch (AbandonedMutexException ex) {
-                log.send(Log.LogLevel.warn, "The Mutex was abandoned: {0}", ex.Message);
+                log.send(Log.LogLevel.WARNING, "The Mutex was abandoned: {0}", ex.Message);
             }
 
             try {
                 // Only remove if job isn't beeing processed
                 if ((job.replicationResponse.status & (int)Status.Status_CompletedSuccessfully) == (int)Status.Status_CompletedSuccessfully) {
                     RkJobs.DeleteSubKey(job.ID.ToString());
-                    log.send(Log.LogLevel.info, "Job {0} removed from registry", job.ID);
+                    log.send(Log.LogLevel.INFO, "Job {0} removed from registry", job.ID);
                     return Service.Status.Status_OK;
                 }
                 else {
-                    log.send(Log.LogLevel.info, "Can't remove job {0} in cause of its current state: {1}", job.ID, ((Status)job.replicationResponse.status).ToString().Replace("Status.Status_", ""));
+                    log.send(Log.LogLevel.INFO, "Can't remove job {0} in cause of its current state: {1}", job.ID, ((Status)job.replicationResponse.status).ToString().Replace("Status.Status_", ""));
                     lastStatus = "Can't remove job.";
                     return Service.Status.Status_ErrorWrongJobState;
                 }
             } catch (Exception ex) {
-                log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+                log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
                 lastStatus = ex.Message;
                 return Status.Status_Error;
             } finally {
@@ -639,7 +639,7 @@ public class Service : System.Web.Services.WebService {
         }
         catch (Exception ex)
         {
-            log.send(Log.LogLevel.error, "Error: {0}", ex.Message);
+            log.send(Log.LogLevel.ERROR, "Error: {0}", ex.Message);
             lastStatus = ex.Message;
             return Status.Status_Error;
         }

@@ -243,6 +243,18 @@ namespace Solbetec.Data
             return dnPathPart;
         }
 
+        /// <summary>Parses hex text such as "0x00FF" to a uint.</summary>
+        public static uint UintFromHex(string hex)
+        {
+            return Convert.ToUInt32(hex, 16);
+        }
+
+        /// <summary>Parses decimal text to an int.</summary>
+        public static int intFromText(string text)
+        {
+            return int.Parse(text);
+        }
+
         public static bool StringArrayEqual(string[] a, string[] b)
         {
             if (a.Length != b.Length) { return false; }

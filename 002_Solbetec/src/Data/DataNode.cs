@@ -148,7 +148,7 @@ namespace Solbetec.Data
         /// <param name="rDN">relative dn name</param>
         /// <param name="flags">node flags</param>
         public DataNode(DataNode parent, string rDN, uint flags)
-            : this(null, rDN)
+            : this((string)null, rDN)
         {
             this.parent = parent;
             this.flags = flags;
