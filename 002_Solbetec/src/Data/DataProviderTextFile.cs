@@ -63,15 +63,17 @@ namespace Solbetec.Data
                     // Drops the closing bracket, so "[Sub]" becomes "Sub".
                     line.Length -= 1;
                     
-                    // create DataNode 
-                    DataNode dn = new DataNode(line.ToString(), this);
+                    // create DataNode as a child of the node being filled
+                    DataNode dn = new DataNode(line.ToString(), dnRoot);
 
                     // add pointer to next line (where we continue our search) in
                     // order to ensure we do not loop at very small directory-trees
                     linePointer++;
                     
-                    // now search the subDirs/dataNodes
+                    // now search the subDirs/dataNodes; the nested search leaves the cursor
+                    // behind the section's closing line, where this loop goes on
                     this.search(dn.getFdn(), searchScope, dn);
+                    continue;
                 }
                 // parse assignments in each directory/searchbase
 
