@@ -523,7 +523,7 @@ namespace Solbetec.Data {
     UpdateControlFromDataEvent.Invoke( bo );
   }
   private MultiConfigDataAttribute tryGetMulticonfigDataAttribute( IDataAttribute da ) {
-   return null;
+   return da as MultiConfigDataAttribute;
   }
   public void updateDataFromControl( Control sender ) {
    bool dataChanged = false;
