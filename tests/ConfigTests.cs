@@ -26,7 +26,9 @@ public class ConfigTests
     {
         DataNode root = ParseConfig(
             "# comment",
+            "",
             "name=first",
+            "   ",
             "name=second",
             "name=third",
             "path=a=b",
@@ -66,6 +68,11 @@ public class ConfigTests
             key.SetValue("gone", "x");
             using (RegistryKey child = key.CreateSubKey(@"old\deeper"))
                 child.SetValue("v", "deep");
+            using (RegistryKey old = key.OpenSubKey("old", true))
+            {
+                old.SetValue("big", 5000000000L, RegistryValueKind.QWord);
+                old.SetValue("home", @"%HOME%\x", RegistryValueKind.ExpandString);
+            }
             key.CreateSubKey("doomed").Close();
         }
         DataProviderRegistry dp = new DataProviderRegistry();
@@ -97,8 +104,84 @@ public class ConfigTests
         Assert.Equal("new", reread.childs["created"].getEntryByName("n").value);
         Assert.Equal(7, reread.childs["temp"].childs["inner"].getEntryByName("t").value);
         Assert.Equal("deep", reread.childs["renamed"].childs["deeper"].getEntryByName("v").value);
+        using (RegistryKey renamed = Registry.LocalMachine.OpenSubKey(path + @"\renamed"))
+        {
+            Assert.Equal(RegistryValueKind.QWord, renamed.GetValueKind("big"));
+            Assert.Equal(5000000000L, renamed.GetValue("big"));
+            Assert.Equal(RegistryValueKind.ExpandString, renamed.GetValueKind("home"));
+            Assert.Equal(@"%HOME%\x", renamed.GetValue("home", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+        }
         Assert.Equal(new[] { "created", "renamed", "temp" }, Sorted(reread.childs.Keys));
         Assert.Equal(DataAttribute.State._UNMODIFIED, count.state);
+    }
+
+    [Fact]
+    public void RegistrySearchAndUpdateKeepToEachNodesOwnHive()
+    {
+        string path = @"Software\SolbetecTests\" + Guid.NewGuid().ToString("N");
+        foreach (RegistryKey hive in new[] { Registry.LocalMachine, Registry.CurrentUser })
+            using (RegistryKey key = hive.CreateSubKey(path + @"\child\grandchild"))
+                key.SetValue("v", hive.Name);
+        try
+        {
+            DataProviderRegistry dp = new DataProviderRegistry();
+            DataNode machine = dp.search(@"HKLM\" + path, DataProvider.SearchScope.SubTree, null);
+            DataNode user = dp.search(@"HKCU\" + path, DataProvider.SearchScope.TwoLevel, null);
+
+            Assert.Equal("HKEY_CURRENT_USER", user.childs["child"].childs["grandchild"].getEntryByName("v").value);
+            DataAttribute machineValue = machine.childs["child"].childs["grandchild"].getEntryByName("v");
+            machineValue.value = "changed";
+            machineValue.state = DataAttribute.State._MODIFIED;
+            dp.update(machine, true);
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path + @"\child\grandchild"))
+                Assert.Equal("changed", key.GetValue("v"));
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path + @"\child\grandchild"))
+                Assert.Equal("HKEY_CURRENT_USER", key.GetValue("v"));
+        }
+        finally
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(path);
+        }
+    }
+
+    [Fact]
+    public void RegistryRenameOntoAnotherExistingKeyThrowsAndKeepsBoth()
+    {
+        string path = @"Software\SolbetecTests\" + Guid.NewGuid().ToString("N");
+        Registry.LocalMachine.CreateSubKey(path + @"\taken").Close();
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path + @"\mine"))
+            key.SetValue("v", 1);
+        DataProviderRegistry dp = new DataProviderRegistry();
+        DataNode mine = dp.search(@"HKLM\" + path + @"\mine", DataProvider.SearchScope.SubTree, null);
+
+        mine.rename("taken");
+        Assert.Throws<Exception>(() => dp.update(mine, true));
+
+        using (RegistryKey parent = Registry.LocalMachine.OpenSubKey(path))
+            Assert.Equal(new[] { "mine", "taken" }, Sorted(parent.GetSubKeyNames()));
+    }
+
+    [Fact]
+    public void NodeNamesKeepProviderOrderAndOldPathAfterUnlink()
+    {
+        DataNode ldap = new DataNode("ou=people,dc=example", new HighPartRightProvider());
+        Assert.Equal("ou=people,dc=example", ldap.getFdn());
+        Assert.Equal("cn=a,ou=people,dc=example", new DataNode(ldap, "cn=a").getFdn());
+
+        DataNode root = Profile("profile");
+        DataNode leaf = new DataNode(new DataNode(root, "a"), "b");
+        root.childs["a"].rename("x");
+        leaf.unlinkFromParent();
+        Assert.Equal(@"HKLM\Software\profile\x\b", leaf.getFdn());
+        Assert.Equal(@"HKLM\Software\profile\a\b", leaf.getOldFdn());
+    }
+
+    class HighPartRightProvider : DataProvider
+    {
+        public HighPartRightProvider() { dnSeperator = ","; }
+        public override DataNode search(string searchBase, SearchScope searchScope, DataNode dnRoot) { throw new NotSupportedException(); }
+        public override void update(DataNode dn, bool recursive) { throw new NotSupportedException(); }
     }
 
     static string[] Sorted(IEnumerable<string> names)

@@ -63,5 +63,6 @@ public class LogTests : IDisposable
         Assert.Equal("three", File.ReadAllText(Path.Combine(dir, "app01.log")).Trim());
         Assert.Equal("two", File.ReadAllText(Path.Combine(dir, "app02.log")).Trim());
         Assert.False(File.Exists(Path.Combine(dir, "app03.log")));
+        Assert.Equal("app01.log", new LogToFile("app.log", Log.LogLevel.INFO, 0, 1, 2).GetRotateFilename(1));
     }
 }

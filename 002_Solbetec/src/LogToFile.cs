@@ -54,11 +54,11 @@ namespace Solbetec
 
         /// <summary>
         /// Builds the name for a history slot with two-digit padding: "dir\app.log" and 3 give
-        /// "dir\app03.log".
+        /// "dir\app03.log", and a bare "app.log" gives "app03.log" in the same folder.
         /// </summary>
         public string GetRotateFilename(int historyEntry)
         {
-            return String.Format(@"{0}\{1}{2:00}{3}", Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename), historyEntry, Path.GetExtension(filename));
+            return Path.Combine(Path.GetDirectoryName(filename), String.Format("{0}{1:00}{2}", Path.GetFileNameWithoutExtension(filename), historyEntry, Path.GetExtension(filename)));
         }
 
 
@@ -77,8 +77,14 @@ namespace Solbetec
                         FileStream fileStream = File.Open(filename, FileMode.Append, FileAccess.Write, FileShare.Read);
                         StreamWriter writer = new StreamWriter(fileStream);
 
-                        writer.WriteLine(String.Format("{0} {1}", buildLogHeader(relativeStackPosition, logLevel), s));
-                        writer.Close();
+                        try
+                        {
+                            writer.WriteLine(String.Format("{0} {1}", buildLogHeader(relativeStackPosition, logLevel), s));
+                        }
+                        finally
+                        {
+                            writer.Close();
+                        }
                         if (maxLogFileHistory > 0 && maxLogFileSize > 0)
                         {
                             // Size is checked after writing, so a rotated file can exceed the

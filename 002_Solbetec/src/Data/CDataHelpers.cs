@@ -267,12 +267,12 @@ namespace Solbetec.Data
 
         
         /// <summary>
-        /// a must be non-null. Types without a branch here are compared by reference, so two equal
-        /// boxed uints count as different.
+        /// a must be non-null; a null b counts as different. Types without a branch here are
+        /// compared by reference, so two equal boxed uints count as different.
         /// </summary>
         public static bool objectValuesEquals(object a, object b)
         {
-            if (a.GetType() == b.GetType())
+            if (b != null && a.GetType() == b.GetType())
             {
                 if (a.GetType() == typeof(int))
                 {

@@ -178,7 +178,7 @@ namespace Solbetec.Data
         public void unlinkFromParent()
         {
             _baseDN = parent.getFdn();
-            _old_baseDN = _baseDN;
+            _old_baseDN = parent.getOldFdn();
 
             parent.childs.Remove(_rDN);
             parent = null;
@@ -197,13 +197,15 @@ namespace Solbetec.Data
 
         public string getFdn()
         {
+            // With the high part on the right the rDN comes first, as the constructor from a full
+            // name reads it.
             if (parent != null)
             {
                 // Only the topmost node uses _baseDN. Nodes with a parent ignore their own
                 // _baseDN.
-                return parent.getFdn() + dp.dnSeperator + _rDN;
+                return dp.dnHighPartRight ? _rDN + dp.dnSeperator + parent.getFdn() : parent.getFdn() + dp.dnSeperator + _rDN;
             }
-            return _baseDN + dp.dnSeperator + _rDN;
+            return dp.dnHighPartRight ? _rDN + dp.dnSeperator + _baseDN : _baseDN + dp.dnSeperator + _rDN;
         }
 
         public void move(DataNode newParent)
@@ -214,6 +216,8 @@ namespace Solbetec.Data
         public void rename(string newRDN)
         {
             if (_rDN.Equals(newRDN)) { return; }
+            // A name that a sibling already uses is refused before anything changes.
+            if (parent != null && parent.childs.ContainsKey(newRDN)) { throw new ArgumentException("A sibling is already named " + newRDN + ". DN: " + getFdn()); }
             string _oldRDN = this._rDN;
             _rDN = newRDN;
             // A new node has no stored original, so its old name follows the new one. Any other
@@ -230,8 +234,6 @@ namespace Solbetec.Data
             if (parent != null)
             {
                 parent.childs.Remove(_oldRDN);
-                // Add throws if a sibling already uses newRDN. In that case the node has already
-                // left the dictionary and has its new name.
                 parent.childs.Add(_rDN, this);
             }
         }
@@ -295,8 +297,8 @@ namespace Solbetec.Data
 
         public string getOldFdn()
         {
-            if (parent != null) { return parent.getOldFdn() + dp.dnSeperator + _old_rDN; }
-            return _old_baseDN + dp.dnSeperator + _old_rDN;
+            if (parent != null) { return dp.dnHighPartRight ? _old_rDN + dp.dnSeperator + parent.getOldFdn() : parent.getOldFdn() + dp.dnSeperator + _old_rDN; }
+            return dp.dnHighPartRight ? _old_rDN + dp.dnSeperator + _old_baseDN : _old_baseDN + dp.dnSeperator + _old_rDN;
         }
 
         public string getRdn()

@@ -32,17 +32,17 @@ namespace Solbetec.Data
         
         public override DataNode search(string searchBase, SearchScope searchScope, DataNode dnRoot)
         {
-            // Any searchBase not starting with "HKLM" maps to the CurrentUser hive.
-            // "HKLM\Software" becomes "Software" after Substring(5).
+            // Any searchBase not starting with "HKLM" maps to the CurrentUser hive. In both hives
+            // the prefix is cut off: "HKLM\Software" or "HKCU\Software" becomes "Software".
             RegistryHive rh = RegistryHive.CurrentUser;
-            string hackToRemoveFirstChars = "";
+            string hackToRemoveFirstChars = searchBase.Substring(5);
             if (searchBase.StartsWith("HKLM"))
             {
                 rh = RegistryHive.LocalMachine;
-                hackToRemoveFirstChars = searchBase.Substring(5);
             }
-            // rk is kept in a field and every update method resolves its paths against it. The
-            // hive of the last search therefore decides where updates are written.
+            // rk is kept in a field and every update method resolves its paths against it; update
+            // sets it again from the node's own path, so a later search in the other hive does not
+            // redirect the writes.
             if (host == ".")
             {
                 if (searchBase.StartsWith("HKLM"))
@@ -106,6 +106,7 @@ namespace Solbetec.Data
                             dn.entries.Add(da);
                         }
                     }
+                    rk_child.Close();
 
                     // TwoLevel goes one more level down as OneLevel, and SubTree recurses with its
                     // own scope. Base and OneLevel both stop after the direct children and their
@@ -124,6 +125,7 @@ namespace Solbetec.Data
                 {
                 }
             }
+            rk_root.Close();
             return dnRoot;
         }
 
@@ -153,19 +155,22 @@ namespace Solbetec.Data
         }
 
         /// <summary>
-        /// Depth-first: the values are copied first, then each subkey is created and opened
-        /// writable before it is filled.
+        /// Depth-first: the values are copied first, unexpanded and with their kind, then each
+        /// subkey is created writable, filled and closed.
         /// </summary>
         private void recurseCopyKeys(RegistryKey rkSource, RegistryKey rkDestination)
         {
             foreach (string v in rkSource.GetValueNames())
             {
-                rkDestination.SetValue(v, rkSource.GetValue(v));
+                rkDestination.SetValue(v, rkSource.GetValue(v, null, RegistryValueOptions.DoNotExpandEnvironmentNames), rkSource.GetValueKind(v));
             }
             foreach (string sK in rkSource.GetSubKeyNames())
             {
-                rkDestination.CreateSubKey(sK);
-                recurseCopyKeys(rkSource.OpenSubKey(sK), rkDestination.OpenSubKey(sK, true));
+                RegistryKey rkSourceChild = rkSource.OpenSubKey(sK);
+                RegistryKey rkDestinationChild = rkDestination.CreateSubKey(sK);
+                recurseCopyKeys(rkSourceChild, rkDestinationChild);
+                rkDestinationChild.Close();
+                rkSourceChild.Close();
             }
         }
 
@@ -269,22 +274,29 @@ namespace Solbetec.Data
 
         private void updateModified(DataNode dn, bool recursive)
         {
-            // If a key already exists at the new path, the rename is treated as case-only. Example
-            // "Foo" to "foo": the first pass moves the key to "___<random>___", records that as
-            // the old name and keeps the node _MODIFIED. The second pass then moves it to "foo".
+            // If a key already exists at the new path and the names differ in case only, it is the
+            // key itself. Example "Foo" to "foo": the first pass moves the key to "___<random>___",
+            // records that as the old name and keeps the node _MODIFIED. The second pass then moves
+            // it to "foo". A rename onto another existing key throws and leaves both keys as they are.
             if (dn.state == DataNode.State._MODIFIED)
             {
                 RegistryKey check = rk.OpenSubKey(dn.getFdn().Substring(5));
                 if (check != null)
                 {
+                    check.Close();
+                    if (dn._rDN.ToLower() != dn._old_rDN.ToLower())
+                    {
+                        throw new Exception("A key with the new name already exists. DN: " + dn.getFdn());
+                    }
                     // case sensitive difference only, must be swapped manually
                     Random R = new Random();
                     string rDnT = dn._rDN;
                     string tmpRDn = "___" + R.Next().ToString() + "___";
                     dn._rDN = tmpRDn;
                     // Draws new random names until no key exists at the temporary path.
-                    while (rk.OpenSubKey(dn.getFdn().Substring(5)) != null)
+                    while ((check = rk.OpenSubKey(dn.getFdn().Substring(5))) != null)
                     {
+                        check.Close();
                         // assume tmpRDn to be in use - try another one
                         tmpRDn = "___" + R.Next().ToString() + "___";
                         dn._rDN = tmpRDn;
@@ -420,7 +432,9 @@ namespace Solbetec.Data
         {
             // Deletions run first, then renames and edits, then additions. updateModified runs
             // twice so that a case-only rename can go through its temporary name and on to the
-            // final one.
+            // final one. The node's own path names the hive that its keys are resolved against.
+            RegistryHive rh = dn.getFdn().StartsWith("HKLM") ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
+            rk = host == "." ? RegistryKey.OpenBaseKey(rh, RegistryView.Default) : RegistryKey.OpenRemoteBaseKey(rh, host);
             updateDump(dn, recursive);
             updateDelete(dn, recursive);
             updateModified(dn, recursive);

@@ -41,9 +41,9 @@ namespace Solbetec.Data
             {
                 line.Length = 0;
                 line.Append(fileLines[linePointer].Trim());
-                if (line[0] == '#')
+                if (line.Length == 0 || line[0] == '#')
                 {
-                    // line is comment
+                    // line is blank or comment
                     linePointer++;
                     continue;
                 }

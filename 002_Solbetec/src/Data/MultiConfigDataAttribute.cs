@@ -122,9 +122,9 @@ namespace Solbetec.Data
                 }
                 else if (da.state != DataAttribute.State._NEW)
                 {
-                    // This compares object references, so a boxed number equal to oldValue still
-                    // counts as modified.
-                    if (da.oldValue == value)
+                    // Values are compared by value, so setting the original value back counts as
+                    // unmodified.
+                    if (object.Equals(da.oldValue, value))
                     {
                         da.state = DataAttribute.State._UNMODIFIED;
                     }
@@ -170,7 +170,7 @@ namespace Solbetec.Data
             }
             set
             {
-                getLastValidActiveDataAttribute().Flags = value;
+                multiConfigAttributes.Last.Value.Flags = value;
             }
         }
 
