@@ -45,13 +45,14 @@ public class BindingTests : IDisposable
     [Fact]
     public void TextBoxWritesIntBackInDecimalAndHex()
     {
-        DataAttribute number = Value("number", 7), mask = Value("mask", 1, DataAttribute.State._NEW);
-        TextBox dec = new TextBox(), hex = new TextBox();
+        DataAttribute number = Value("number", 7), mask = Value("mask", 1, DataAttribute.State._NEW), code = Value("code", "0xab");
+        TextBox dec = new TextBox(), hex = new TextBox(), text = new TextBox();
         List<bool> submitted = new List<bool>();
         binding.DataSubmittedEvent += (bo, changed) => submitted.Add(changed);
-        Show(dec, hex);
+        Show(dec, hex, text);
         binding.bind(dec, number);
         binding.bind(hex, mask, true);
+        binding.bind(text, code);
         Assert.Equal("7", dec.Text);
         Assert.Equal("0x0001", hex.Text);
 
@@ -64,7 +65,9 @@ public class BindingTests : IDisposable
         Assert.Equal(31, mask.value);
         Assert.Equal(DataAttribute.State._NEW, mask.state);
         Assert.Equal("0x001F", hex.Text);
-        Assert.Equal(new[] { true, true }, submitted);
+        Assert.Equal("0xab", text.Text);
+        Assert.Equal(DataAttribute.State._UNMODIFIED, code.state);
+        Assert.Equal(new[] { true, true, false }, submitted);
     }
 
     [Fact]
@@ -113,6 +116,23 @@ public class BindingTests : IDisposable
         box.Checked = false;
         form.ValidateChildren();
         Assert.Equal(0x01, flags.value);
+    }
+
+    [Fact]
+    public void RadioButtonsWriteBothBitsWhenASiblingIsClicked()
+    {
+        DataAttribute flags = Value("flags", 0x01);
+        RadioButton first = new RadioButton(), second = new RadioButton();
+        Show(first, second);
+        binding.bind(first, flags, 0x01);
+        binding.bind(second, flags, 0x02);
+        Assert.True(first.Checked);
+
+        second.Checked = true;
+
+        Assert.False(first.Checked);
+        Assert.Equal(0x02, flags.value);
+        Assert.Equal(DataAttribute.State._MODIFIED, flags.state);
     }
 
     [Fact]
@@ -193,9 +213,11 @@ public class BindingTests : IDisposable
     {
         DataAttribute names = Value("names", new[] { "a", "b", "c" });
         EditableListBox list = new EditableListBox();
-        int changes = 0;
+        int changes = 0, notified = 0;
         list.TextChanged += (s, e) => changes++;
+        binding.ControlDataChangedEvent += bo => notified++;
         Show(list);
+        binding.bind(list, names);
         binding.bind(list, names);
         Assert.Equal(new[] { "a", "b", "c" }, list.Items);
 
@@ -213,6 +235,7 @@ public class BindingTests : IDisposable
         Assert.Empty(list.Controls);
         Assert.Equal(new[] { "a", "c", "typed" }, list.Items);
         Assert.Equal(2, changes);
+        Assert.Equal(2, notified);
         form.ValidateChildren();
         Assert.Equal(new[] { "a", "c", "typed" }, names.value);
         Assert.Equal(DataAttribute.State._MODIFIED, names.state);

@@ -129,10 +129,6 @@ namespace Solbetec.Data {
   /// buttons; other controls are written back on Validated.
   /// </summary>
   void CDataBinding_ControlValueChanged( object sender , EventArgs e ) {
-   // With no ControlDataChangedEvent subscriber this returns early. In that case
-   // selectedControlValueChanged is not set and a radio button is not written back from here.
-   if ( ControlDataChangedEvent == null )
-    return;
    if ( sender is Control ) {
     Control ctrl = ( Control )sender;
     if ( !boundObjects.ContainsKey( ctrl ) )
@@ -293,6 +289,9 @@ namespace Solbetec.Data {
       case "System.Windows.Forms.DataGridView":
        ( ( DataGridView )bindObject ).CurrentCellDirtyStateChanged -= new EventHandler( CDataBinding_ControlValueChanged );
        break;
+      case "Solbetec.Controls.EditableListBox":
+       ( ( EditableListBox )bindObject ).TextChanged -= new EventHandler( CDataBinding_ControlValueChanged );
+       break;
      }
      switch ( bo.bindingType ) {
       case BindingType.bindingType_da_IntBitMaskBindArgsToChecked:
@@ -427,11 +426,12 @@ namespace Solbetec.Data {
      break;
     case BindingType.bindingType_da_ValueToText:
      t = ( TextBox )bo.boundControl;
-     // A string[] is shown as one line per element.
+     // A string[] is shown as one line per element. Only an int is shown as hex: when bound with
+     // inthex, or when its text already reads as hex.
      if ( da.value.GetType() == typeof( string[] ) )
       t.Lines = ( string[] )da.value;
      else
-      if ( ( ( da.value.GetType() == typeof( Int32 ) ) && ( bo.bindArguments == 1 ) ) || ( t.Text.ToLower().StartsWith( "0x" ) ) )
+      if ( ( da.value.GetType() == typeof( Int32 ) ) && ( ( bo.bindArguments == 1 ) || ( t.Text.ToLower().StartsWith( "0x" ) ) ) )
        t.Text = String.Format( "0x{0:X4}" , da.value );
       else
        t.Text = da.value.ToString();
