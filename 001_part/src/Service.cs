@@ -58,7 +58,7 @@ public class Service : System.Web.Services.WebService {
         // This constructor is used by CreateReplicationJob
         public ReplicationJob(string authUserDN, string authUserPassword, string proxy, string ldapServer, string dbFile, int replicationType, string DN)
             : this(
-                DateTime.Now.Ticks,  // will create a unique ID within this machine
+                DateTime.Now.Ticks,  // WriteJobToRegistry moves on to the next free ID if this one is taken
                 authUserDN,
                 authUserPassword,
                 proxy,
@@ -219,6 +219,16 @@ public class Service : System.Web.Services.WebService {
     public Service () {
     }
 
+    // ASP.NET disposes the instance after each call: close the keys that OpenRegistry opened.
+    protected override void Dispose(bool disposing) {
+        if (disposing) {
+            foreach (RegistryKey key in new RegistryKey[] { RkLog, RkGlobal, RkJobs, RkProxies, RkServers }) {
+                if (key != null) key.Close();
+            }
+        }
+        base.Dispose(disposing);
+    }
+
     // SOAP exported web-service methods:
     // =================================
 
@@ -302,7 +312,7 @@ public class Service : System.Web.Services.WebService {
             log.send(Log.LogLevel.INFO, "Automatically deleting job {0}", jobID);
             Status delStatus;
             if ((delStatus = RemoveJobFromRegistry(job)) != Status.Status_OK) {
-                log.send(Log.LogLevel.ERROR, "Could not delete job {0}: {1}", delStatus, lastStatus);
+                log.send(Log.LogLevel.ERROR, "Could not delete job {0}: {1}", jobID, lastStatus);
             }
         }
 
@@ -349,9 +359,10 @@ public class Service : System.Web.Services.WebService {
 
         log.send(Log.LogLevel.INFO, "User \"{0}\" requested list of jobs", user);
 
+        status = GetUserJobs(user, password, out jobIDs);
         statusText = lastStatus;
 
-        return (int)GetUserJobs(user, password, out jobIDs);
+        return (int)status;
     }
 
     // Reports the state of the LDR-Service; always OK.
@@ -523,12 +534,14 @@ public class Service : System.Web.Services.WebService {
 
             foreach (string jobKeyName in jobKeyNames) {
                 RegistryKey job = RkJobs.OpenSubKey(jobKeyName);
+                if (job == null) continue;      // deleted since the names were read
 
-                // authenticate against the stored user and password
+                // authenticate against the stored user and password; a key that is no job ID is skipped
                 string authUserDN = (string)job.GetValue("authUserDN", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
                 string authUserPassword = (string)job.GetValue("authUserPassword", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
-                if (user == authUserDN && password == authUserPassword) {
-                    userJobs.Add(Int64.Parse(jobKeyName));
+                long jobID;
+                if (user == authUserDN && password == authUserPassword && Int64.TryParse(jobKeyName, out jobID)) {
+                    userJobs.Add(jobID);
                 }
                 job.Close();
             }
@@ -569,7 +582,14 @@ public class Service : System.Web.Services.WebService {
             }
 
             try {
-                RegistryKey RkJob = RkJobs.CreateSubKey(job.ID.ToString());
+                // A job created within the same clock tick takes the next free ID instead of
+                // overwriting the job that is filed under it.
+                RegistryKey RkJob;
+                while ((RkJob = RkJobs.OpenSubKey(job.ID.ToString())) != null) {
+                    RkJob.Close();
+                    job.ID++;
+                }
+                RkJob = RkJobs.CreateSubKey(job.ID.ToString());
 
                 RkJob.SetValue("authUserDN", job.authUserDN);
                 RkJob.SetValue("authUserPassword", job.authUserPassword);
@@ -594,6 +614,7 @@ public class Service : System.Web.Services.WebService {
             }
             finally {
                 mux.ReleaseMutex();
+                mux.Close();
             }
 
         }
@@ -634,6 +655,7 @@ public class Service : System.Web.Services.WebService {
                 return Status.Status_Error;
             } finally {
                 mux.ReleaseMutex();
+                mux.Close();
             }
 
         }
@@ -681,7 +703,7 @@ public class Service : System.Web.Services.WebService {
             
         ASCIIEncoding txtEncoding = new ASCIIEncoding();
         Byte[] txtBytes = txtEncoding.GetBytes(plaintext);
-        Byte[] txtBytesMaxLen = new Byte[size];       // always ensure data is padded to the computed size
+        Byte[] txtBytesMaxLen = new Byte[Math.Max(size, (txtBytes.Length + 31) / 32 * 32)];   // pad data to the computed size, or a longer text to its next multiple of 32
         txtBytes.CopyTo(txtBytesMaxLen, 0);
         ASCIIEncoding pswEncoding = new ASCIIEncoding();
         Byte[] pswBytes = pswEncoding.GetBytes(password);
