@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the replication web service: Mono's FastCGI server with this folder as the ASP.NET site,
 # behind nginx, both on 127.0.0.1, until Ctrl-C.
-# Usage: 001_part/start.sh [WORK_DIR]  (after `dotnet build`; PORT, default 8080, is nginx's port)
+# Usage: Service/start.sh [WORK_DIR]  (after `dotnet build`; PORT, default 8080, is nginx's port)
 # WORK_DIR (default ~/replication-service) gets a copy of registry/ the first time, the log file
 # and nginx's files; the service and the replicator stand-in use its registry.
 set -euo pipefail
