@@ -97,7 +97,7 @@ namespace Solbetec.Data {
   /// exception is swallowed and the text stays as typed.
   /// </summary>
   void CDataBinding_DoubleClick( object sender , EventArgs e ) {
-   if ( sender == typeof( Control ) || sender is Control ) {
+   if ( sender is Control ) {
     Control ctrl = ( Control )sender;
     if ( !boundObjects.ContainsKey( ctrl ) )
      throw new Exception( "Internal Error. Recieved 'DoubleClick' from a Control which isn't bound." );
@@ -185,21 +185,21 @@ namespace Solbetec.Data {
    // The order matters here. Unbinding first drops any previous binding, and the control is filled
    // before its events are registered, so the initial fill raises no ControlDataChanged
    // notification.
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
   }
   public void bind( RadioButton bindControl , IDataAttribute bindDataAttribute , int bindArgs ) {
    CBoundObject bo = new CBoundObject( bindControl , bindDataAttribute , BindingType.bindingType_da_IntBitMaskBindArgsToChecked , bindArgs , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
   }
   public void bind( ComboBox bindControl , IDataAttribute bindDataAttribute ) {
    CBoundObject bo = new CBoundObject( bindControl , bindDataAttribute , BindingType.bindingType_da_ValueToComboBoxItemCKeyValuePairValue , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    // DropDownList means only listed items can be chosen. Free text could not map to a
    // CKeyValuePair value.
@@ -213,28 +213,28 @@ namespace Solbetec.Data {
   public void bind( TextBox bindControl , IDataAttribute bindDataAttribute , bool inthex ) {
    // inthex is stored as bindArguments 1 or 0. A value of 1 shows int values as hex.
    CBoundObject bo = new CBoundObject( bindControl , bindDataAttribute , BindingType.bindingType_da_ValueToText , ( inthex ? 1 : 0 ) , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
   }
   public void bind( DataGridView bindControl , IDataAttribute bindDataAttribute ) {
    CBoundObject bo = new CBoundObject( bindControl , bindDataAttribute , BindingType.bindingType_da_MultiSZNameValuesToDGV , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
   }
   public void bind( EditableListBox bindControl , IDataAttribute bindDataAttribute ) {
    CBoundObject bo = new CBoundObject( bindControl , bindDataAttribute , BindingType.bindingType_da_MultiSZToEditableListBox , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
   }
   public void bind( TextBox bindControl , DataNode bindDataNode ) {
    CBoundObject bo = new CBoundObject( bindControl , bindDataNode , BindingType.bindingType_dn_NodeNameToText , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
@@ -245,7 +245,7 @@ namespace Solbetec.Data {
    if ( !bindsToDGV( bindingType ) )
     throw new System.ComponentModel.InvalidEnumArgumentException( "Binding Type \"" + bindingType.ToString() + "\" not supported for DataGridView Controls." );
    CBoundObject bo = new CBoundObject( bindControl , bindDataNode , bindingType , ValidateDataEvent );
-   unbind( ( Control )bindControl );
+   unbind( bindControl );
    boundObjects.Add( bindControl , bo );
    updateControlFromData( bindControl );
    registerControlEvents( bindControl );
@@ -389,9 +389,6 @@ namespace Solbetec.Data {
    if ( a.GetType() == b.GetType() ) {
     if ( a.GetType() == typeof( Int32 ) )return ( ( Int32 )a == ( Int32 )b );
     if ( a.GetType() == typeof( string ) ) return ( ( string )a == ( string )b );
-    if ( a.GetType() == typeof( Int32 ) ) return ( ( Int32 )a == ( Int32 )b );
-    if ( a.GetType() == typeof( string ) ) return ( ( string )a == ( string )b );
-    if ( a.GetType() == typeof( string[] ) ) return StringArrayEqual( ( string[] )a , ( string[] )b );
     if ( a.GetType() == typeof( string[] ) ) return StringArrayEqual( ( string[] )a , ( string[] )b );
     return ( a == b );
    }
