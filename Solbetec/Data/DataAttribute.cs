@@ -24,24 +24,24 @@ namespace Solbetec.Data
         public enum DataType { _INT32 = 1, _UINT32 = 2, _STRING = 3, _BINARY = 4 }
         public enum State{_UNMODIFIED, _MODIFIED, _NEW, _DELETE, _TEMP}
 
-        private string ___name;
+        private string _name;
         public object _newValue;
-        private object ___value;
-        private object ___oldValue;
+        private object _value;
+        private object _oldValue;
 
-        private State ___state;
-        private DataType ___dataType;
-        private uint __flags = 0;
+        private State _state;
+        private DataType _dataType;
+        private uint _flags = 0;
 
         public DataNode containingDataNode;
 
 
-        public string name { set { ___name = value; } get { return ___name; } }
-        public object value { set { ___value = value; } get { return ___value; } }
-        public object oldValue { set { ___oldValue = value; } get { return ___oldValue; } }
-        public State state { set { ___state = value; } get { return ___state; } }
-        public DataType dataType { set { ___dataType = value; } get { return ___dataType; } }
-        public uint Flags { get { return __flags; } set { __flags = value; } }
+        public string name { set { _name = value; } get { return _name; } }
+        public object value { set { _value = value; } get { return _value; } }
+        public object oldValue { set { _oldValue = value; } get { return _oldValue; } }
+        public State state { set { _state = value; } get { return _state; } }
+        public DataType dataType { set { _dataType = value; } get { return _dataType; } }
+        public uint Flags { get { return _flags; } set { _flags = value; } }
 
 
 
