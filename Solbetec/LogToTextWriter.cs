@@ -14,13 +14,13 @@ namespace Solbetec
             this.textWriter = TextWriter.Synchronized(textWriter);
         }
 
-        public LogToTextWriter(TextWriter textWriter, LogToFile.LogLevel logLevel)
+        public LogToTextWriter(TextWriter textWriter, LogLevel logLevel)
             : this(textWriter)
         {
             this.logLevel = logLevel;
         }
 
-        public LogToTextWriter(TextWriter textWriter, LogToFile.LogLevel logLevel, uint logDetails)
+        public LogToTextWriter(TextWriter textWriter, LogLevel logLevel, uint logDetails)
             : this(textWriter, logLevel)
         {
             this.logDetails = logDetails;

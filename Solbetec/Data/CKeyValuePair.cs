@@ -9,7 +9,7 @@ namespace Solbetec.Data
         /// <summary>
         /// Key is an empty string and Value is null, so ToString returns an empty string.
         /// </summary>
-        public CKeyValuePair() : this("", (object)null) { }
+        public CKeyValuePair() : this("", null) { }
         public CKeyValuePair(string Key, object Value)
         {
             _Key = Key;

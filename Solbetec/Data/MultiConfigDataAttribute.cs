@@ -134,9 +134,6 @@ namespace Solbetec.Data
                     }
                 }
                 da.value = value;
-
-                multiConfigAttributes.Last.Value.value = da.value;
-                multiConfigAttributes.Last.Value.state = da.state;
             }
         }
         public object oldValue
