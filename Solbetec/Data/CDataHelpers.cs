@@ -21,36 +21,36 @@ namespace Solbetec.Data
         {
             foreach (DataAttribute da in dnHardcodedConfiguration.entries)
             {
-                bool hasExactName = false;
-                // This is true unless a match differs only in case. hasExactName also becomes true
-                // for such matches.
-                bool _hasNameIgnoreCase = true;
+                bool hasName = false;
+                // hasName is also true for a match that differs only in case; nameCaseMatches is
+                // false then.
+                bool nameCaseMatches = true;
                 DataAttribute _da = null;
                 foreach (DataAttribute _da0 in dnRootProfile.entries)
                 {
                     if (_da0.name == da.name)
                     {
-                        hasExactName = true;
+                        hasName = true;
                         _da = _da0;
                         break;
                     }
                     else
                         if (_da0.name.ToLower().Equals(da.name.ToLower()))
                     {
-                        hasExactName = true;
-                        _hasNameIgnoreCase = false;
+                        hasName = true;
+                        nameCaseMatches = false;
                         _da = _da0;
                         break;
                     }
                 }
-                if (!hasExactName)
+                if (!hasName)
                 {
                     if ((da.Flags & (uint)ConfigFlags.NoDefaultValue) <= 0 && (da.Flags & (uint)ConfigFlags.Hidden) <= 0)
                     {
                         dnRootProfile.entries.Add(new DataAttribute(dnRootProfile, da.name, da.value, DataAttribute.State._NEW));
                     }
                 }
-                else if (hasExactName)
+                else if (hasName)
                 {
                     // A null value on either side makes this throw a NullReferenceException.
                     if (da.value.GetType() != _da.value.GetType())
@@ -59,7 +59,7 @@ namespace Solbetec.Data
                                  Environment.NewLine + da.value.GetType().ToString() + " expected.");
                     }                 
                 }
-                if (!_hasNameIgnoreCase)
+                if (!nameCaseMatches)
                 {
                     dnRootProfile.entries.Add(new DataAttribute(dnRootProfile, da.name, _da.value, DataAttribute.State._NEW));
                     _da.state = DataAttribute.State._DELETE;
@@ -67,8 +67,8 @@ namespace Solbetec.Data
             }
             foreach (KeyValuePair<string, DataNode> kvpDN in dnHardcodedConfiguration.childs)
             {
-                bool hasExactName = false;
-                bool _hasNameIgnoreCase = true;
+                bool hasName = false;
+                bool nameCaseMatches = true;
                 KeyValuePair<string, DataNode> _kvDN = new KeyValuePair<string, DataNode>();
                 DataNode dn = null;
                 DataNode dnH = kvpDN.Value;
@@ -91,7 +91,7 @@ namespace Solbetec.Data
                 if (dnRootProfile.childs.ContainsKey(kvpDN.Key))
                 {
                     dn = dnRootProfile.childs[kvpDN.Key];
-                    hasExactName = true;
+                    hasName = true;
                 }
                 else
                 {
@@ -99,13 +99,13 @@ namespace Solbetec.Data
                     {
                         if (string.Compare(kvpDN.Key, _kvDN0.Key, true) == 0)
                         {
-                            hasExactName = true;
-                            _hasNameIgnoreCase = false;
+                            hasName = true;
+                            nameCaseMatches = false;
                             _kvDN = _kvDN0;
                             break;
                         }
                     }
-                    if (hasExactName && !_hasNameIgnoreCase)
+                    if (hasName && !nameCaseMatches)
                     {
                         // A child whose key differs in case is renamed in place, not copied. This
                         // changes the profile's childs while the loop runs, which is allowed
@@ -114,7 +114,7 @@ namespace Solbetec.Data
                         dn = _kvDN.Value;
                     }
                 }
-                if (!hasExactName)
+                if (!hasName)
                 {  // Add default DataNode if NOT hidden
                     if ((kvpDN.Value.flags & (uint)ConfigFlags.NoDefaultValue) <= 0 && (kvpDN.Value.flags & (uint)ConfigFlags.Hidden) <= 0)
                     {
@@ -139,31 +139,31 @@ namespace Solbetec.Data
         {
             foreach (DataAttribute da in dnHardcodedConfiguration.entries)
             {
-                bool hasExactName = false;
-                bool _hasNameIgnoreCase = true;
+                bool hasName = false;
+                bool nameCaseMatches = true;
                 DataAttribute _da = null;
                 foreach (DataAttribute _da0 in dnRootProfile.entries)
                 {
                     if (_da0.name == da.name)
                     {
-                        hasExactName = true;
+                        hasName = true;
                         _da = _da0;
                         break;
                     }
                     else
                         if (_da0.name.ToLower().Equals(da.name.ToLower()))
                     {
-                        hasExactName = true;
-                        _hasNameIgnoreCase = false;
+                        hasName = true;
+                        nameCaseMatches = false;
                         _da = _da0;
                         break;
                     }
                 }
-                if (!hasExactName)
+                if (!hasName)
                 {
                     dnRootProfile.entries.Add(new DataAttribute(dnRootProfile, da.name, da.value, DataAttribute.State._NEW));
                 }
-                else if (hasExactName)
+                else if (hasName)
                 {
                     if (da.value.GetType() != _da.value.GetType())
                     {
@@ -171,7 +171,7 @@ namespace Solbetec.Data
                                  Environment.NewLine + da.value.GetType().ToString() + " expected.");
                     }
                 }
-                if (!_hasNameIgnoreCase)
+                if (!nameCaseMatches)
                 {
                     dnRootProfile.entries.Add(new DataAttribute(dnRootProfile, da.name, _da.value, DataAttribute.State._NEW));
                     _da.state = DataAttribute.State._DELETE;
@@ -179,13 +179,13 @@ namespace Solbetec.Data
             }
             foreach (KeyValuePair<string, DataNode> kvpDN in dnHardcodedConfiguration.childs)
             {
-                bool hasExactName = false;
-                bool _hasNameIgnoreCase = true;
+                bool hasName = false;
+                bool nameCaseMatches = true;
                 KeyValuePair<string, DataNode> _kvDN = new KeyValuePair<string, DataNode>();
 
                 if (dnRootProfile.childs.ContainsKey(kvpDN.Key))
                 {
-                    hasExactName = true;
+                    hasName = true;
                 }
                 else
                 {
@@ -193,18 +193,18 @@ namespace Solbetec.Data
                     {
                         if (string.Compare(kvpDN.Key, _kvDN0.Key, true) == 0)
                         {
-                            hasExactName = true;
-                            _hasNameIgnoreCase = false;
+                            hasName = true;
+                            nameCaseMatches = false;
                             _kvDN = _kvDN0;
                             break;
                         }
                     }
-                    if (hasExactName && !_hasNameIgnoreCase)
+                    if (hasName && !nameCaseMatches)
                     {
                         _kvDN.Value.rename(kvpDN.Key);
                     }
                 }
-                if (!hasExactName)
+                if (!hasName)
                 {
                     DataNode _dn = new DataNode(dnRootProfile, kvpDN.Key);
                     _dn.state = DataNode.State._NEW;
