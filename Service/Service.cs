@@ -272,7 +272,7 @@ public class Service : System.Web.Services.WebService {
             log.send(Log.LogLevel.INFO, "Created job {0} for user \"{1}\": ReplicationType: \"{2}\" DN: \"{3}\"", job.ID, job.authUserDN, job.replicationType, job.DN);
 
             jobID = job.ID;
-            return (int)job.replicationResponse.status;
+            return job.replicationResponse.status;
         }
         catch (Exception ex) {
             rcText = ex.Message;
@@ -310,8 +310,7 @@ public class Service : System.Web.Services.WebService {
                 (int)RkGlobal.GetValue("AutomaticallyDeleteStatus", 0) == 1)
         {
             log.send(Log.LogLevel.INFO, "Automatically deleting job {0}", jobID);
-            Status delStatus;
-            if ((delStatus = RemoveJobFromRegistry(job)) != Status.Status_OK) {
+            if (RemoveJobFromRegistry(job) != Status.Status_OK) {
                 log.send(Log.LogLevel.ERROR, "Could not delete job {0}: {1}", jobID, lastStatus);
             }
         }
@@ -343,7 +342,7 @@ public class Service : System.Web.Services.WebService {
         }
 
         rcText = "";        // return empty string on success
-        return 0;
+        return (int)Status.Status_OK;
     }
 
     [WebMethod]
@@ -367,7 +366,7 @@ public class Service : System.Web.Services.WebService {
 
     // Reports the state of the LDR-Service; always OK.
     private int CheckLDRServiceState() {
-        return 0;
+        return (int)Status.Status_OK;
     }
 
     // Returns whether that proxy exists in the registry
