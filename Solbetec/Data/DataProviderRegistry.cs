@@ -113,8 +113,7 @@ namespace Solbetec.Data
                     // values.
                     if (searchScope == SearchScope.TwoLevel)
                     {
-                        SearchScope sc = SearchScope.OneLevel;
-                        search(dn.getFdn(), sc, dn);
+                        search(dn.getFdn(), SearchScope.OneLevel, dn);
                     }
                     if (searchScope == SearchScope.SubTree)
                     {
