@@ -195,17 +195,24 @@ namespace Solbetec.Data
         }
 
 
+        /// <summary>
+        /// Joins a base name and an rDN in the provider's order: with the high part on the right
+        /// the rDN comes first, as the constructor from a full name reads it.
+        /// </summary>
+        private string joinFdn(string baseDN, string rDN)
+        {
+            return dp.dnHighPartRight ? rDN + dp.dnSeperator + baseDN : baseDN + dp.dnSeperator + rDN;
+        }
+
         public string getFdn()
         {
-            // With the high part on the right the rDN comes first, as the constructor from a full
-            // name reads it.
             if (parent != null)
             {
                 // Only the topmost node uses _baseDN. Nodes with a parent ignore their own
                 // _baseDN.
-                return dp.dnHighPartRight ? _rDN + dp.dnSeperator + parent.getFdn() : parent.getFdn() + dp.dnSeperator + _rDN;
+                return joinFdn(parent.getFdn(), _rDN);
             }
-            return dp.dnHighPartRight ? _rDN + dp.dnSeperator + _baseDN : _baseDN + dp.dnSeperator + _rDN;
+            return joinFdn(_baseDN, _rDN);
         }
 
         public void move(DataNode newParent)
@@ -297,8 +304,8 @@ namespace Solbetec.Data
 
         public string getOldFdn()
         {
-            if (parent != null) { return dp.dnHighPartRight ? _old_rDN + dp.dnSeperator + parent.getOldFdn() : parent.getOldFdn() + dp.dnSeperator + _old_rDN; }
-            return dp.dnHighPartRight ? _old_rDN + dp.dnSeperator + _old_baseDN : _old_baseDN + dp.dnSeperator + _old_rDN;
+            if (parent != null) { return joinFdn(parent.getOldFdn(), _old_rDN); }
+            return joinFdn(_old_baseDN, _old_rDN);
         }
 
         public string getRdn()
