@@ -30,34 +30,25 @@ namespace Solbetec.Data
             dnHighPartRight = false;
         }
         
+        /// <summary>
+        /// Opens the hive that a path names, on this machine or on host: any path not starting
+        /// with "HKLM" maps to the CurrentUser hive.
+        /// </summary>
+        private RegistryKey openBaseKey(string fdn)
+        {
+            RegistryHive rh = fdn.StartsWith("HKLM") ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
+            return host == "." ? RegistryKey.OpenBaseKey(rh, RegistryView.Default) : RegistryKey.OpenRemoteBaseKey(rh, host);
+        }
+
         public override DataNode search(string searchBase, SearchScope searchScope, DataNode dnRoot)
         {
-            // Any searchBase not starting with "HKLM" maps to the CurrentUser hive. In both hives
-            // the prefix is cut off: "HKLM\Software" or "HKCU\Software" becomes "Software".
-            RegistryHive rh = RegistryHive.CurrentUser;
+            // In both hives the prefix is cut off: "HKLM\Software" or "HKCU\Software" becomes
+            // "Software".
             string hackToRemoveFirstChars = searchBase.Substring(5);
-            if (searchBase.StartsWith("HKLM"))
-            {
-                rh = RegistryHive.LocalMachine;
-            }
             // rk is kept in a field and every update method resolves its paths against it; update
             // sets it again from the node's own path, so a later search in the other hive does not
             // redirect the writes.
-            if (host == ".")
-            {
-                if (searchBase.StartsWith("HKLM"))
-                {
-                    rk = Registry.LocalMachine;
-                }
-                else
-                {
-                    rk = Registry.CurrentUser;
-                }
-            }
-            else
-            {
-                rk = RegistryKey.OpenRemoteBaseKey(rh, host);
-            }
+            rk = openBaseKey(searchBase);
             RegistryKey rk_root = rk.OpenSubKey(hackToRemoveFirstChars);
             object value;
             // Root values are loaded only on the first call. Recursive calls pass a node whose
@@ -432,8 +423,7 @@ namespace Solbetec.Data
             // Deletions run first, then renames and edits, then additions. updateModified runs
             // twice so that a case-only rename can go through its temporary name and on to the
             // final one. The node's own path names the hive that its keys are resolved against.
-            RegistryHive rh = dn.getFdn().StartsWith("HKLM") ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-            rk = host == "." ? RegistryKey.OpenBaseKey(rh, RegistryView.Default) : RegistryKey.OpenRemoteBaseKey(rh, host);
+            rk = openBaseKey(dn.getFdn());
             updateDump(dn, recursive);
             updateDelete(dn, recursive);
             updateModified(dn, recursive);
